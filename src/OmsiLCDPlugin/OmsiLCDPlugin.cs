@@ -68,7 +68,9 @@ public class OmsiLCDPlugin
         // ready.
         if (cp1250 != null) return;
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        latin1 = System.Text.Encoding.GetEncoding(28591);
+        // Exception fallbacks: the default best-fit would turn "Łódź" into "Lódz" instead of
+        // throwing, which FixEncoding relies on.
+        latin1 = System.Text.Encoding.GetEncoding(28591, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
         cp1250 = System.Text.Encoding.GetEncoding(1250);
     }
 
@@ -80,7 +82,7 @@ public class OmsiLCDPlugin
         try
         {
             // Latin-1 maps each char 0-255 to one byte, so this recovers the raw bytes; chars
-            // above 255 would not round-trip and the catch returns the input unchanged.
+            // above 255 throw and the catch returns the input unchanged.
             var bytes = latin1.GetBytes(s);   // Unicode → original bytes
             return cp1250.GetString(bytes);    // bytes → correct Polish chars
         }
@@ -454,17 +456,9 @@ public class OmsiLCDPlugin
 
         // Read stop request lamp state directly from vehicle variables
         bool reqStop = false;
-        try
-        {
-            // Any one lamp above 0.5 sets the flag; a throw on one name leaves the names after it
-            // unread.
-            if (playerVehicle.GetVariable("haltewunsch") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt0") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt1") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt2") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt3") > 0.5) reqStop = true;
-        }
-        catch { }
+        // Any one lamp above 0.5 sets the flag; each name is read on its own, as a bus may lack some.
+        foreach (var lamp in new[] { "haltewunsch", "dopyt0", "dopyt1", "dopyt2", "dopyt3" })
+            try { if (playerVehicle.GetVariable(lamp) > 0.5) reqStop = true; } catch { }
 
         // ---- Send ----
         sendCount++;
@@ -611,15 +605,8 @@ public class OmsiLCDPlugin
         catch { }
 
         bool reqStop = false;
-        try
-        {
-            if (playerVehicle.GetVariable("haltewunsch") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt0") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt1") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt2") > 0.5) reqStop = true;
-            else if (playerVehicle.GetVariable("dopyt3") > 0.5) reqStop = true;
-        }
-        catch { }
+        foreach (var lamp in new[] { "haltewunsch", "dopyt0", "dopyt1", "dopyt2", "dopyt3" })
+            try { if (playerVehicle.GetVariable(lamp) > 0.5) reqStop = true; } catch { }
 
         // The zone fields are not sent here, and the at-stop values are fixed to false and "".
         var msg = new {
