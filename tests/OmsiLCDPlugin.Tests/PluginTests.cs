@@ -77,7 +77,8 @@ public class FinalizeLast : ITestCaseOrderer
 public class PluginTests(Lcd lcd) : IClassFixture<Lcd>
 {
     // One HOF for every bus: the plug-in keeps its busstop lookup until the HOF or route index
-    // changes. Polish names come as OMSI hands them over, ISO-8859-2 bytes read as Latin-1.
+    // changes. "G³ówny" comes as OMSI hands Polish names over, ISO-8859-2 bytes read as Latin-1;
+    // "Łódź" is already right and must stay as it is.
     private static readonly OmsiHOF Hof = new()
     {
         Busstops =
